@@ -58,7 +58,7 @@ namespace Teamcenter.Net.TcServerProxy.Client
 			}
 			string password = this.Ask("credential_password");
 			string domain = this.Ask("credential_domain");
-			return new Credential(user, password ?? "", domain ?? "");
+			return new Credential(user, password, domain);
 		}
 
 		private string Ask(string prompt)

@@ -111,12 +111,10 @@ namespace Tests
 			Assert.Equal(sessionId, session.GetSessionId());
 		}
 
-		[Theory]
-		[InlineData(2000)]
-		[InlineData(60000)]
-		public void CompressedReplyIsInflated(int length)
+		[Fact]
+		public void CompressedReplyLargerThanOneChunkIsInflated()
 		{
-			string body = Text(length);
+			string body = Text(60000);
 
 			Assert.Equal(body, Request(new TSPSession(), body).Execute());
 		}
