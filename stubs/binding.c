@@ -135,19 +135,20 @@ static void BuildReply(void)
 /* Writes the log-in challenge: host and port from the server URL, or the env name as host. */
 static int Challenge(char *buf)
 {
-	const char *host = strstr(url, "://"), *end;
+	const char *host = strstr(url, "://"), *port = "";
+	int hostLen = (int)strlen(env);
 
 	if (host == NULL)
 	{
-		return snprintf(buf, CHUNK, "host:%s\nport:\nrealm:stand-in\n", env);
+		host = env;
 	}
-	host += 3;
-	end = host + strcspn(host, ":/");
-	if (*end == ':')
+	else
 	{
-		return snprintf(buf, CHUNK, "host:%.*s\nport:%.*s\nrealm:stand-in\n", (int)(end - host), host, (int)strcspn(end + 1, "/"), end + 1);
+		host += 3;
+		hostLen = (int)strcspn(host, ":/");
+		port = host[hostLen] == ':' ? host + hostLen + 1 : url[4] == 's' ? "443" : "80";
 	}
-	return snprintf(buf, CHUNK, "host:%.*s\nport:%s\nrealm:stand-in\n", (int)(end - host), host, url[4] == 's' ? "443" : "80");
+	return snprintf(buf, CHUNK, "host:%.*s\nport:%.*s\nrealm:stand-in\n", hostLen, host, (int)strcspn(port, "/"), port);
 }
 
 int TcServerProxy_Init(void *memoryAllocator, void *memoryDeallocator)

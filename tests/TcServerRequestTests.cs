@@ -35,8 +35,7 @@ namespace Tests
 
 		private static TcServerRequest StreamedRequest(TSPSession session, string body, CredentialProvider provider)
 		{
-			TcServerRequest request = new TcServerRequest(session);
-			request.SetHeader(TcServerRequestWrapper.HEADER_SERVER_URL, URL);
+			TcServerRequest request = Request(session, null);
 			request.SetBody(new MemoryStream(Encoding.UTF8.GetBytes(body)));
 			request.SetCredentialProvider(provider);
 			return request;
@@ -52,6 +51,24 @@ namespace Tests
 				sb.Append((char)('a' + random.Next(26)));
 			}
 			return sb.ToString();
+		}
+
+		// Runs the action with the console reading the input, and returns what it wrote.
+		private static string AtConsole(string input, Action action)
+		{
+			TextWriter console = Console.Out;
+			StringWriter output = new StringWriter();
+			Console.SetIn(new StringReader(input));
+			Console.SetOut(output);
+			try
+			{
+				action();
+			}
+			finally
+			{
+				Console.SetOut(console);
+			}
+			return output.ToString();
 		}
 
 		[Fact]
@@ -82,19 +99,8 @@ namespace Tests
 			Assert.Equal("8080", provider.Scope.Port);
 			Assert.Equal("stand-in", provider.Scope.Realm);
 
-			TextWriter console = Console.Out;
-			StringWriter prompts = new StringWriter();
-			Console.SetIn(new StringReader("me\nsecret\n\n"));
-			Console.SetOut(prompts);
-			try
-			{
-				Assert.Equal("second", StreamedRequest(new TSPSession(), "second", null).Execute());
-			}
-			finally
-			{
-				Console.SetOut(console);
-			}
-			Assert.Contains("localhost:8080", prompts.ToString());
+			string prompts = AtConsole("me\nsecret\n\n", () => Assert.Equal("second", StreamedRequest(new TSPSession(), "second", null).Execute()));
+			Assert.Contains("localhost:8080", prompts);
 		}
 
 		[Fact]
@@ -173,17 +179,7 @@ namespace Tests
 		[Fact]
 		public void EmptyUserNameAtConsoleGivesRuntimeException()
 		{
-			TextWriter console = Console.Out;
-			Console.SetIn(new StringReader("\n"));
-			Console.SetOut(new StringWriter());
-			try
-			{
-				Assert.Throws<TSPRuntimeException>(() => StreamedRequest(new TSPSession(), "body", null).Execute());
-			}
-			finally
-			{
-				Console.SetOut(console);
-			}
+			AtConsole("\n", () => Assert.Throws<TSPRuntimeException>(() => StreamedRequest(new TSPSession(), "body", null).Execute()));
 		}
 	}
 }
