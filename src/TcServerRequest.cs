@@ -97,6 +97,7 @@ namespace Teamcenter.Net.TcServerProxy.Client
 			{
 				TcServerRequest.ThrowTcServerNetBindingException(errorCode);
 			}
+			TcServerRequest.isInitialized = false;
 		}
 		public static string GetLastError()
 		{
@@ -155,7 +156,7 @@ namespace Teamcenter.Net.TcServerProxy.Client
 		public void SetHeader(string header, string value)
 		{
 			// Hashtable.Add throws on a duplicate key, so the same header can be set only once per
-			// request, including the session header added in Execute.
+			// request.
 			this.requestHeaders.Add(header, value);
 		}
 
@@ -286,9 +287,10 @@ namespace Teamcenter.Net.TcServerProxy.Client
 				string sessionId = this.tspSession.GetSessionId();
 				// The stored session is sent back so the server keeps the same session; the
 				// reply's session header replaces it below, even when the reply gives none.
+				// Set in place, so that a request that failed can be executed again.
 				if (sessionId != null)
 				{
-					this.SetHeader(TcServerRequestWrapper.HEADER_SESSIONID, sessionId);
+					this.requestHeaders[TcServerRequestWrapper.HEADER_SESSIONID] = sessionId;
 				}
 
 				// Start client request
@@ -432,7 +434,7 @@ namespace Teamcenter.Net.TcServerProxy.Client
 				int responseLen = responseBufPos - respMsgBegin;
 				if (isCompressed != null && isCompressed.Equals("true"))
 				{
-					GZipStream gzipIn = new System.IO.Compression.GZipStream(new MemoryStream(responseBytes, respMsgBegin, responseLen), CompressionMode.Decompress);
+					using GZipStream gzipIn = new System.IO.Compression.GZipStream(new MemoryStream(responseBytes, respMsgBegin, responseLen), CompressionMode.Decompress);
 					byte[] inflatedBuf = new byte[16384];
 					int lenInflated = gzipIn.Read(inflatedBuf, 0, inflatedBuf.Length);
 					// responseBufPos is reused here as the count of inflated bytes; from this
@@ -500,7 +502,7 @@ namespace Teamcenter.Net.TcServerProxy.Client
 			string newSession = this.tspSession.GetSessionId();
 			if (newSession != null && newSession.Length != 0)
 			{
-				this.SetHeader(TcServerRequestWrapper.HEADER_SESSIONID, newSession);
+				this.requestHeaders[TcServerRequestWrapper.HEADER_SESSIONID] = newSession;
 			}
 			string body = FormatHeaders();
 
@@ -638,9 +640,7 @@ namespace Teamcenter.Net.TcServerProxy.Client
 				throw new TSPProtocolException(Msg.tspexception_credential);
 			}
 
-			// The reader works on the whole buffer rather than just byteRead bytes, so any unused
-			// zero bytes after the challenge are also read as text.
-			MemoryStream ms = new MemoryStream(serverCredRequestBuf);
+			MemoryStream ms = new MemoryStream(serverCredRequestBuf, 0, byteRead);
 			StreamReader reader = new StreamReader(ms);
 
 			string line;

@@ -157,7 +157,13 @@ namespace Tests
 			noUrl.SetBody("body");
 			Assert.Throws<TSPProtocolException>(() => noUrl.Execute());
 
-			Assert.Throws<TSPProtocolException>(() => Request(new TSPSession(), null).Execute());
+			// A request that failed in a session can be given its body and executed again.
+			TSPSession session = new TSPSession();
+			Request(session, "first").Execute();
+			TcServerRequest noBody = Request(session, null);
+			Assert.Throws<TSPProtocolException>(() => noBody.Execute());
+			noBody.SetBody("second");
+			Assert.Equal("second", noBody.Execute());
 
 			TcServerRequest done = Request(new TSPSession(), "body");
 			done.Execute();
