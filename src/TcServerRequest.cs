@@ -225,7 +225,7 @@ namespace Teamcenter.Net.TcServerProxy.Client
 				{
 					// One byte is kept spare in every chunk for this terminator, so a full read of
 					// BUFFER_SIZE bytes still ends in '\0'.
-					readBuffer[bytesRead] = (byte)0;
+					readBuffer[bytesRead] = 0;
 					errorCode = TcServerRequest.TcServerProxy_SendNoAck(readBuffer);
 				}
 			} while (bytesRead != 0 && errorCode > 0);
@@ -578,14 +578,12 @@ namespace Teamcenter.Net.TcServerProxy.Client
 
 		public int WaitForTspInstruction()
 		{
-			int sz = respStream.Read(responseBuf);
-			return sz;
+			return respStream.Read(responseBuf);
 		}
 
 		public int ReadTspResponse()
 		{
-			int sz = respStream.Read(this.responseBuf);
-			return sz;
+			return respStream.Read(this.responseBuf);
 		}
 
 		public int SendCompleteRequest(string msg)
@@ -696,7 +694,7 @@ namespace Teamcenter.Net.TcServerProxy.Client
 			try
 			{
 
-				credBytes = utf8.GetBytes(clientCredentialResponse.ToString().ToCharArray());
+				credBytes = utf8.GetBytes(clientCredentialResponse.ToCharArray());
 			}
 			catch (Exception)
 			{
