@@ -435,7 +435,7 @@ namespace Teamcenter.Net.TcServerProxy.Client
 				if (isCompressed != null && isCompressed.Equals("true"))
 				{
 					using GZipStream gzipIn = new System.IO.Compression.GZipStream(new MemoryStream(responseBytes, respMsgBegin, responseLen), CompressionMode.Decompress);
-					byte[] inflatedBuf = new byte[16384];
+					byte[] inflatedBuf = new byte[RESPONSE_BUF_MAX_SIZE];
 					int lenInflated = gzipIn.Read(inflatedBuf, 0, inflatedBuf.Length);
 					// responseBufPos is reused here as the count of inflated bytes; from this
 					// point it no longer refers to the raw response.
