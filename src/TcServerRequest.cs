@@ -499,10 +499,10 @@ namespace Teamcenter.Net.TcServerProxy.Client
 			string firstLine = TcServerRequestWrapper.HEADER_SHUTDOWN_SERVER + LINE_SEPARATOR;
 
 			//Set Session
-			string newSession = this.tspSession.GetSessionId();
-			if (newSession != null && newSession.Length != 0)
+			string sessionId = this.tspSession.GetSessionId();
+			if (sessionId != null && sessionId.Length != 0)
 			{
-				this.requestHeaders[TcServerRequestWrapper.HEADER_SESSIONID] = newSession;
+				this.requestHeaders[TcServerRequestWrapper.HEADER_SESSIONID] = sessionId;
 			}
 			string body = FormatHeaders();
 
